@@ -56,6 +56,11 @@ public sealed class Plugin : BasePlugin
         // Written before any hook is applied, so hook messages in the log come after this start
         // line.
         log.Write("===== Unpack All " + Version + " started");
+        // Without Toolkit the settings below are applied this once, so the player is told here.
+        if (!OptionalLive.IsToolkitInstalled)
+        {
+            log.Write(OptionalLive.MissingNote);
+        }
         PageMessages.Apply(harmony, log.Write);
         CraftedDelivery.Apply(harmony, log.Write, log.Detail);
         MenuOpening.Apply(harmony, session.MenuOpened, log.Write);

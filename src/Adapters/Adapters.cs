@@ -17,7 +17,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
 using ExiledToolkit;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;

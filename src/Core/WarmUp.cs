@@ -90,14 +90,14 @@ public static class WarmUp
         /// brought in, because only the bag is tracked.
         /// </summary>
         public PackageRead Read() => new PackageRead.Ready(new PackageStock(
-            BagCapacity: 3,
-            BagUsed: 0,
-            Busy: true,
-            BagPackages: _bag.ToArray(),
-            FloorPackages: [new Package(ItemId: 3, ConfigId: 7, Count: 1)],
-            Queue: QueueOnStart.Appends,
-            StoragePackages: [new Package(ItemId: 4, ConfigId: 7, Count: 1)],
-            Storage: StorageAccess.Allowed));
+            FreeSpots: 3,
+            AlreadyQueued: 0,
+            IsHome: true,
+            Bag: _bag.ToArray(),
+            Floor: [new Package(ItemId: 3, ConfigId: 7, Count: 1)],
+            QueueOnStart: QueueOnStart.Appends,
+            Storages: [new Package(ItemId: 4, ConfigId: 7, Count: 1)],
+            StorageAccess: StorageAccess.Allowed));
 
         /// <summary>
         /// Floor pickups get ids 100 higher so they do not collide with the bag's ids 1 and 2.
