@@ -43,7 +43,8 @@ public static class UnpackRun
             return new UnpackOutcome.AlreadyUnpacking(stock.AlreadyQueued);
 
         if (Units(stock.Bag) + Units(stock.Floor) + Units(storages) == 0)
-            return new UnpackOutcome.NothingToUnpack(isHome);
+            // Storages were looked in only when they were read, which IncludeStorages off skips.
+            return new UnpackOutcome.NothingToUnpack(isHome && stock.StorageAccess != StorageAccess.Off);
 
         if (stock.QueueOnStart == QueueOnStart.ReplacesPlayerActions)
             return new UnpackOutcome.QueueBusy();
