@@ -93,14 +93,14 @@ public sealed class JobTests(Host host)
     public void The_watch_tells_of_a_started_unpack_that_never_opened_its_package()
     {
         var home = host.Fresh();
-        home.InBag(301, 3);
+        home.InBag(301, 2);
         Host.Press(KeyCode.U);
         Host.Press(KeyCode.U);
-        Assert.Contains("Already unpacking 2 packages. Press again once they are done.", Host.Shown());
-        // The game drops the rest of the unpacks before they run.
+        Assert.Contains("Already unpacking 1 package. Press again once it is done.", Host.Shown());
+        // The game drops the second unpack before it runs.
         home.World._ActionManager!.Queues[home.Role.InstanceId].Clear();
 
-        var line = "2 of 3 unpacks ended without opening their packages, see BepInEx/unpack-all.log.";
+        var line = "1 of 2 unpacks ended without opening its package, see BepInEx/unpack-all.log.";
         var until = DateTime.UtcNow + TimeSpan.FromSeconds(UnpackWatch.SettleSeconds + 3);
         while (!Host.Shown().Contains(line) && DateTime.UtcNow < until)
         {
