@@ -98,7 +98,7 @@ public static class Texts
     /// </summary>
     public static IReadOnlyList<Phrase> All { get; } =
     [
-        MenuLabel, MenuTitle, Failed,
+        MenuLabel, MenuTitle, Source, Failed,
         NoWorld, NoHome, ReadFailed, CheckFailed, NoReasonGiven, QueueRefused,
         SentOneToDoor, SentToDoor,
         PickUpLabel, PickUpTip,
