@@ -9,7 +9,7 @@ namespace UnpackAll.Core
         public string Pick(bool isChinese) => isChinese ? Zh : En;
 
         // For text the player read in the game rather than one of ours, which
-        // shows the same in both languages (spec: Behavior, "designed as").
+        // shows the same in both languages.
         public static Phrase FromGame(string line) => new(line, line);
     }
 }

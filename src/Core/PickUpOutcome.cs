@@ -9,7 +9,7 @@ using System;
 
 namespace UnpackAll.Core
 {
-    // What a click on the yard package resolved to (spec: Click job 5).
+    // What a click on the yard package resolved to.
     // Gone is the any-click-finds-nothing case, kept distinct from Failed so a
     // failed pick-up doesn't read as one; Failed.TookBack tells whether the
     // item was taken back out of the bag.
@@ -32,9 +32,8 @@ namespace UnpackAll.Core
     /// </summary>
     public static class PickUpRun
     {
-        // What a cursor hover on the package would show (spec: Hover tooltip,
-        // Hover toggle): it reads the same rules the click reports by, so the
-        // two can't drift apart.
+        // What a cursor hover on the package would show: it reads the same
+        // rules the click reports by, so the two can't drift apart.
         public static string EntryState(IPickUpGame game, long? furnitureId, bool isChinese) =>
             furnitureId is { } id ? game.Read(id) switch
             {
@@ -44,8 +43,8 @@ namespace UnpackAll.Core
                 var other => throw new InvalidOperationException("unknown yard read " + other),
             } : null;
 
-        // One pass per click at an unowned furniture id (spec: Click job): the
-        // yard menu's furnitureId, nothing else.
+        // One pass per click at an unowned furniture id: the yard menu's
+        // furnitureId, nothing else.
         public static PickUpOutcome Run(IPickUpGame game, long? furnitureId) =>
             furnitureId is not { } id ? new PickUpOutcome.Gone() : game.Read(id) switch
             {

@@ -11,9 +11,8 @@ using System.Linq;
 namespace UnpackAll.Core
 {
     // The fewest stacks that add up to a tally of loose spots, given what one
-    // new stack holds (spec: Behavior: Quantity display), as indexes into the
-    // sizes. Pure so tests read it straight. The tally caps at MaxSpots and at
-    // what all sizes together hold.
+    // new stack holds, as indexes into the sizes. Pure so tests read it
+    // straight. The tally caps at MaxSpots and at what all sizes together hold.
     public static class StackFit
     {
         public const int MaxSpots = 1000;

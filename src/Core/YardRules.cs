@@ -7,8 +7,7 @@ using System.Collections.Generic;
 
 namespace UnpackAll.Core
 {
-    // Rules for reading a yard package (spec: Behavior: Home package), pure so
-    // tests read them straight.
+    // Rules for reading a yard package, pure so tests read them straight.
     public static class YardRules
     {
         private const string HomeSpotPrefix = "HomePackage";
@@ -27,8 +26,8 @@ namespace UnpackAll.Core
         }
 
         // The item of one dye disc, given the design's item ids in Home package
-        // exit order (spec: Behavior: Pick-up routes) and each item's dye slot
-        // (0 when it has none). 0 when no item carries the slot.
+        // exit order and each item's dye slot (0 when it has none). 0 when no
+        // item carries the slot.
         public static int ItemFor(IReadOnlyList<int> packageItemIds, Func<int, int> dyeSlotOf, int dyeSlot)
         {
             // The first match in the given order wins, so when several items share a slot, the
