@@ -21,7 +21,7 @@ using UnpackAll.Core;
 namespace UnpackAll;
 
 [BepInPlugin(Guid, "Unpack All", Version)]
-[BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.15.0")]
+[BepInDependency(OptionalLive.ToolkitGuid, OptionalLive.ToolkitVersion)]
 public sealed class Plugin : BasePlugin
 {
     private const string Guid = "com.dev.survivallog.unpackall";
@@ -50,8 +50,8 @@ public sealed class Plugin : BasePlugin
         Harmony harmony = new(Guid);
         // Kept in a local because the storages handler below sets IncludeStorages on this same
         // instance, which the session also holds.
-        GamePackages garden = new(log.Write, log.Detail);
-        UnpackSession session = new(garden, new GamePickUp(log.Write),
+        GamePackages packages = new(log.Write, log.Detail);
+        UnpackSession session = new(packages, new GamePickUp(log.Write),
             new WebPage(log.Write), log.Write, log.Detail);
         // Written before any hook is applied, so hook messages in the log come after this start
         // line.
@@ -72,7 +72,7 @@ public sealed class Plugin : BasePlugin
         // Storage unpacking is switched on the shared finder, not on the session.
         OptionalLive.Watch(includeStorages, isOn =>
         {
-            garden.IncludeStorages = isOn;
+            packages.IncludeStorages = isOn;
             log.Write("storages " + (isOn ? "on" : "off"));
         });
         OptionalLive.Watch(craftedToDoor, isOn =>
