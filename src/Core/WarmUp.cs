@@ -47,7 +47,7 @@ public static class WarmUp
         // Each path is added to the same prefix, giving four strings such as
         // slmod|unpackall|pickup for PageCommand.Parse.
         foreach (string path in new[] { "pickup", "ready", "noscript", "diag|warm" })
-            _ = PageCommand.Parse("slmod|unpackall|" + path);
+            _ = PageCommand.Parse(PageCommand.Prefix + path);
     }
 
     private static void WarmWatch()
