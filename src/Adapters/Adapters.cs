@@ -88,8 +88,8 @@ internal sealed class GamePickUp(Action<string> log) : IPickUpGame
     {
         try
         {
-            var items = World()?._AgentManager;
-            if (items?.GetLeadingRole() is not { } role)
+            var agents = World()?._AgentManager;
+            if (agents?.GetLeadingRole() is not { } role)
             {
                 return null;
             }
@@ -98,7 +98,7 @@ internal sealed class GamePickUp(Action<string> log) : IPickUpGame
             // null means neither box took the item.
             for (var box = 0; box < ShoppingBagCount; box++)
             {
-                if (items.FindDoorBoxFurniture(box) == null && !CreateShoppingBag(role, box))
+                if (agents.FindDoorBoxFurniture(box) == null && !CreateShoppingBag(role, box))
                 {
                     continue;
                 }

@@ -23,12 +23,12 @@ namespace UnpackAll.Core
 
             // After the prefix is removed, "ready" splits to ["ready"] and parses as Ready, while
             // "ready|x" splits into two parts and becomes Unknown.
-            var p = message[Prefix.Length..].Split('|');
-            return p[0] switch
+            var parts = message[Prefix.Length..].Split('|');
+            return parts[0] switch
             {
-                "pickup" when p.Length == 1 => new PickUp(),
-                "ready" when p.Length == 1 => new Ready(),
-                "noscript" when p.Length == 1 => new NoScript(),
+                "pickup" when parts.Length == 1 => new PickUp(),
+                "ready" when parts.Length == 1 => new Ready(),
+                "noscript" when parts.Length == 1 => new NoScript(),
                 _ => new Unknown(message),
             };
         }
