@@ -15,7 +15,6 @@ using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using GameCore.HotUpdate.ReduxUI;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 using UnpackAll.Core;
 
@@ -30,31 +29,31 @@ internal sealed partial class GamePackages : IPackageGame
     /// Receives the summaries, mismatches and once-only fault reports; _detail receives one line
     /// per package handled.
     /// </summary>
-    private readonly System.Action<string> _log;
-    private readonly System.Action<string> _detail;
+    private readonly Action<string> _log;
+    private readonly Action<string> _detail;
 
     /// <summary>
     /// Keys of fault kinds and notices already logged. ReportOnce, LogOnce and PickupId add to it
     /// and skip logging when the key is already there, so each kind is logged at most once for the
     /// life of this instance; nothing clears it.
     /// </summary>
-    private readonly System.Collections.Generic.HashSet<string> _reportedFailures = new();
+    private readonly HashSet<string> _reportedFailures = new();
     /// <summary>
     /// Maps a storage package's item id to the instance id of the furniture holding it.
     /// ReadStorages fills it and every read clears it first, so TakeFromStorage only acts on
     /// packages from the most recent read.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<long, long> _storageOwners = new();
+    private readonly Dictionary<long, long> _storageOwners = new();
     /// <summary>
     /// Config id to its use action, or null for a config that is not an unpackable package; null
     /// results are cached too, so a non-package config is looked up only once.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<int, int?> _unpackActions = new();
+    private readonly Dictionary<int, int?> _unpackActions = new();
     /// <summary>
     /// Config ids sent by TryQueue since the last read; a set, so queuing two stacks of one config
     /// records it once.
     /// </summary>
-    private readonly System.Collections.Generic.HashSet<int> _linedUpConfigs = new();
+    private readonly HashSet<int> _linedUpConfigs = new();
 
     // The window system's types to ask about, built on the first call.
     private static Il2CppSystem.Type[] _otherPanels;
@@ -71,7 +70,7 @@ internal sealed partial class GamePackages : IPackageGame
     /// </summary>
     private bool _hasPressPoint;
 
-    public GamePackages(System.Action<string> log, System.Action<string> detail)
+    public GamePackages(Action<string> log, Action<string> detail)
     {
         _log = log;
         _detail = detail;
@@ -445,7 +444,7 @@ internal sealed partial class GamePackages : IPackageGame
         var world = GameSingleton.Existing<BattleLogicWorld>();
         var config = GameSingleton.Existing<ConfigManager>();
         var agents = world?._AgentManager;
-        var home = agents?.GetLeadingRole();
+        var character = agents?.GetLeadingRole();
 
         // Each read starts from scratch.
         _linedUpConfigs.Clear();
@@ -455,7 +454,7 @@ internal sealed partial class GamePackages : IPackageGame
 
         // Before the disaster, or with no world, config or character, there is nothing to read and
         // the result is NoGame rather than NotReady; the reset above has already happened.
-        if (world is null || config is null || agents is null || home is null || !IsAfterDisaster(world))
+        if (world is null || config is null || agents is null || character is null || !IsAfterDisaster(world))
             return new PackageRead.NoGame();
 
         var items = world._ItemManager;
@@ -468,12 +467,12 @@ internal sealed partial class GamePackages : IPackageGame
 
         // The character's build component supplies the purchase count, capacity and free package
         // point count used for the free spots below.
-        var build = home.GetAgentComponent<BuildComponent>();
+        var build = character.GetAgentComponent<BuildComponent>();
         if (build is null)
             return new PackageRead.NotReady(Texts.NoHome);
 
         // The character's instance id is also the owner id of its bag.
-        var bag = ReadBag(items, config, home.InstanceId);
+        var bag = ReadBag(items, config, character.InstanceId);
         var floor = ReadFloor(drops, config);
         // Only Off skips the storage read; any other state reads them, and the state travels in
         // the stock with them.
@@ -484,8 +483,8 @@ internal sealed partial class GamePackages : IPackageGame
         // Pending uses already in the character's queue, summed over the distinct configs of bag
         // and storage packages; floor packages are not included.
         var alreadyQueued = bag.Concat(storages).Select(package => package.ConfigId).Distinct()
-            .Sum(configId => actions.CountPendingItemUses(home.InstanceId, configId));
-        var queue = ReadQueueOnStart(home, actions);
+            .Sum(configId => actions.CountPendingItemUses(character.InstanceId, configId));
+        var queue = ReadQueueOnStart(character, actions);
         var atHome = IsHome(agents);
         // The storage count is the number of distinct storage ids holding at least one package,
         // taken from the owner map just filled.
@@ -505,7 +504,7 @@ internal sealed partial class GamePackages : IPackageGame
         // The item list is looked up by owner id, so the same method reads the bag (the
         // character's id) and a storage (the furniture's id).
         var list = items.GetItemDataList(bagId);
-        var packages = new System.Collections.Generic.List<Package>();
+        var packages = new List<Package>();
         if (list is null)
             return packages;
 
@@ -530,14 +529,14 @@ internal sealed partial class GamePackages : IPackageGame
     private IReadOnlyList<Package> ReadFloor(DropItemManager drops, ConfigManager config)
     {
         // The game fills a list the caller provides.
-        var drop = new Il2CppSystem.Collections.Generic.List<DropItem>();
-        var packages = new System.Collections.Generic.List<Package>();
-        drops.GetDropItemsInHome(drop);
+        var homeDrops = new Il2CppSystem.Collections.Generic.List<DropItem>();
+        var packages = new List<Package>();
+        drops.GetDropItemsInHome(homeDrops);
 
-        for (int i = 0; i < drop.Count; i++)
+        for (int i = 0; i < homeDrops.Count; i++)
         {
             // Drops without an item and wave loot are skipped.
-            if (drop[i] is not { } spawned || !spawned.HasItem || spawned.IsWaveLoot)
+            if (homeDrops[i] is not { } spawned || !spawned.HasItem || spawned.IsWaveLoot)
                 continue;
 
             var item = spawned.Item;
@@ -575,13 +574,13 @@ internal sealed partial class GamePackages : IPackageGame
     // Il2Cpp wraps hand back fresh managed instances per access, so drop identity is
     // pointer equality.
     private static bool IsSameDrop(DropItem found, DropItem drop) =>
-        found is not null && ((Il2CppObjectBase)found).Pointer == ((Il2CppObjectBase)drop).Pointer;
+        found is not null && found.Pointer == drop.Pointer;
 
     private IReadOnlyList<Package> ReadStorages(AgentManager agents, ItemManager items, ConfigManager config)
     {
         // A null list from the furniture query reads as no storages.
         var furnitures = agents.GetFurnituresWithBag(agents.GetHomeMapId(), true, true, false);
-        var packages = new System.Collections.Generic.List<Package>();
+        var packages = new List<Package>();
 
         for (int i = 0; furnitures is not null && i < furnitures.Count; i++)
         {
@@ -744,11 +743,11 @@ internal sealed partial class GamePackages : IPackageGame
         // Compared by pointer, since wrappers differ per access; the default zero held before the
         // first call differs from any live object's pointer, so the first call always starts a
         // fresh cache.
-        if (((Il2CppObjectBase)config).Pointer == _knownConfig)
+        if (config.Pointer == _knownConfig)
             return;
 
         _unpackActions.Clear();
-        _knownConfig = ((Il2CppObjectBase)config).Pointer;
+        _knownConfig = config.Pointer;
     }
 
     /// <returns>
