@@ -1,6 +1,6 @@
 /*
- * Runs after the game collects the new item ids from a crafted use and diverts furniture packages
- * that an open order needs to the entryway. Apply installs AfterCollect as a Harmony postfix.
+ * Runs after the game collects the new item ids from a crafted use and sends the furniture
+ * packages that no open order needs to the entryway. Apply installs AfterCollect as a Harmony postfix.
  * AfterCollect checks its inputs and catches errors. Deliver filters the result into Crafted, lets
  * CraftedToDoor.Pick fill Send using IsWantedByCommission, calls the game's entrance unpack, and
  * removes from the result the ids that left the bag. Crafted and Send are static and cleared at
@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using GameCore.HotUpdate.SLM;
@@ -18,7 +17,7 @@ using UnpackAll.Core;
 namespace UnpackAll.Adapters;
 
 /// <summary>
-/// Sends crafted furniture packages that an open order asks for straight to the entryway.
+/// Sends crafted furniture packages that no open order asks for straight to the entryway.
 ///
 /// After the tool table's <c>CollectNewItemIds</c>, the furniture packages among the new items are
 /// picked by <see cref="UnpackAll.Core.CraftedToDoor"/>, handed to the game's
@@ -52,7 +51,7 @@ internal static class CraftedDelivery
     /// Whether crafted furniture is sent to the entryway at all.
     /// </summary>
     /// <remarks>
-    /// Volatile because it is set from the page and read in the Harmony postfix.
+    /// Volatile because it is set by the settings and read in the Harmony postfix.
     /// </remarks>
     public static volatile bool IsOn = true;
 
@@ -61,7 +60,7 @@ internal static class CraftedDelivery
     /// </summary>
     /// <param name="harmony">The mod's open harmony instance.</param>
     /// <param name="log">Receives the one-time statement that delivery is on.</param>
-    /// <param name="detail">The page's diagnostics; receives a line per craft while on.</param>
+    /// <param name="detail">The mod's own log file; receives a line per craft while on.</param>
     public static void Apply(Harmony harmony, Action<string> log, Action<string> detail)
     {
         _log = log;
@@ -70,10 +69,8 @@ internal static class CraftedDelivery
         // crafted furniture stays in the bag.
         try
         {
-            MethodBase original = AccessTools.Method(
-                typeof(ToolTableManager),
-                nameof(ToolTableManager.CollectNewItemIds));
-            _ = harmony.Patch(original, postfix: new HarmonyMethod(typeof(CraftedDelivery), nameof(AfterCollect)));
+            _ = harmony.Patch(AccessTools.Method(typeof(ToolTableManager), nameof(ToolTableManager.CollectNewItemIds)),
+                postfix: new HarmonyMethod(typeof(CraftedDelivery), nameof(AfterCollect)));
             log("crafted furniture packages can go to the entryway");
         }
         catch (Exception error)
@@ -83,8 +80,8 @@ internal static class CraftedDelivery
     }
 
     /// <summary>
-    /// Crafted packages the mod has sent to the entryway since the page last looked, counted from the
-    /// ones that left the bag.
+    /// Crafted packages the mod has sent to the entryway since the session last looked, counted from
+    /// the ones that left the bag.
     /// </summary>
     private static int _sentSinceLastLook;
 
@@ -161,26 +158,26 @@ internal static class CraftedDelivery
             if (data != null && ToolTableManager.IsFurniturePackageItem(data.ItemConfigId))
                 Crafted.Add(new CraftedPackage(itemId, data.ItemConfigId));
         }
-        // The entryway room id goes to Pick and into the diagnostic line.
-        int entrance = tables.GetEntranceRoom();
+        // The entryway's free room goes to Pick and into the diagnostic line.
+        int room = tables.GetEntranceRoom();
         CraftedToDoor.Pick(
             IsOn,
             Crafted,
             IsWanted,
-            entrance,
+            room,
             Send);
         // When nothing is picked, this logs and returns without calling the game, so the result
         // stays exactly as collected.
         if (Send.Count == 0)
         {
-            _detail($"crafted config {itemConfigId}: {Crafted.Count} package(s), entryway room {entrance}, none sent");
+            _detail($"crafted config {itemConfigId}: {Crafted.Count} package(s), entryway room {room}, none sent");
             return;
         }
         // Copied into a new game-side list because the game's method takes its own list type
         // rather than the managed Send.
         var onlySent = new Il2CppSystem.Collections.Generic.List<long>();
-        foreach (long send in Send)
-            onlySent.Add(send);
+        foreach (long id in Send)
+            onlySent.Add(id);
         // taken is only logged. What counts as sent is decided below, by which ids lost their item
         // data.
         int taken = tables.UnpackPackagesToEntrance(onlySent);
@@ -188,14 +185,14 @@ internal static class CraftedDelivery
         // An id whose item data is gone has left the bag, so only those ids are removed from the
         // result and counted. Ids the game did not take stay for its normal handling. For example,
         // if Send holds 3 ids and two vanish, removed is 2.
-        foreach (long send in Send)
-            if (items.GetItemData(send) == null)
+        foreach (long id in Send)
+            if (items.GetItemData(id) == null)
             {
-                _ = result.Remove(send);
+                _ = result.Remove(id);
                 removed++;
             }
         _sentSinceLastLook += removed;
-        _detail($"crafted config {itemConfigId}: {Crafted.Count} package(s), entryway room {entrance}, sent {Send.Count}, game delivered {taken}, {removed} left the bag");
+        _detail($"crafted config {itemConfigId}: {Crafted.Count} package(s), entryway room {room}, sent {Send.Count}, game delivered {taken}, {removed} left the bag");
     }
 
     /// <summary>
