@@ -401,13 +401,13 @@ public static class UnpackRun
         // Each item's stacks in the earlier reading are summed, and each later stack is measured
         // against that sum. For example, an item at 2 before and one stack of 5 after yields a
         // package of 3. An item not present before counts from zero.
-        var opened = before
+        var countsBefore = before
             .GroupBy(package => package.ItemId)
             .ToDictionary(group => group.Key, group => group.Sum(package => package.Count));
 
         foreach (var package in after)
         {
-            var gained = package.Count - opened.GetValueOrDefault(package.ItemId);
+            var gained = package.Count - countsBefore.GetValueOrDefault(package.ItemId);
             if (gained > 0)
                 yield return package with { Count = gained };
         }
