@@ -434,7 +434,7 @@ internal static class MenuOpening
 }
 
 /// <summary>
-/// The mods menu entry that opens the screen.
+/// The Mods menu entry that unpacks all.
 /// </summary>
 internal static class MenuRow
 {

@@ -11,8 +11,7 @@ namespace UnpackAll.Adapters;
 /// Whether the game itself is speaking simplified Chinese.
 ///
 /// SettingManager.IsChinese is the game's own test. The read is guarded: when the settings are missing
-/// or the read throws, stock English is the safe fallback because the colour is decoration and the name
-/// is in the text either way.
+/// or the read throws, stock English is the safe fallback.
 /// </summary>
 internal static class GameLanguage
 {

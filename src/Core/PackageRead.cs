@@ -19,7 +19,7 @@ public abstract record PackageRead
     public sealed record NotReady(Phrase Reason) : PackageRead;
 
     /// <summary>
-    /// Not a page with a game behind it at all.
+    /// No game loaded at all.
     /// </summary>
     public sealed record NoGame : PackageRead;
 }

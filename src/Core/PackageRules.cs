@@ -1,11 +1,11 @@
 /*
- * Decides what counts as a furniture package and how many spots a page has: 5 of 5 purchases gives
- * 0, and 3 of 5 with -2 points also gives 0.
+ * Decides what counts as a furniture package and how many free package spots there are: 5 of 5
+ * purchases gives 0, and 3 of 5 with -2 points also gives 0.
  */
 namespace UnpackAll.Core;
 
 /// <summary>
-/// What a package is, and how many spots a page has.
+/// What a package is, and how many free package spots there are.
 /// </summary>
 public static class PackageRules
 {

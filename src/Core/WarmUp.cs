@@ -13,9 +13,9 @@ using System.Collections.Generic;
 /// Runs every code path the mod uses once, against a game that does nothing.
 ///
 /// The first time the mod runs a code path, the runtime has to work out how to run it. Dotnet calls that
-/// jitting and it can take a while, so the first package dropped in a session was slower than the rest.
-/// Doing it once up front means the first real drop is as fast as the tenth instead of being the one the
-/// player waited for.
+/// jitting and it can take a while, so the first unpack in a session was slower than the rest.
+/// Doing it once up front means the first real unpack is as fast as the tenth instead of being the one
+/// the player waited for.
 ///
 /// The game here is a throwaway that only moves packages between lists, and the result is thrown away.
 /// All of this is plain data, nothing from the game.

@@ -20,21 +20,21 @@ public abstract record WatchStep
     }
 
     /// <summary>
-    /// Nothing changed, or what changed belongs to the stretch the page did not ask about.
+    /// Nothing changed, or the watch has already finished.
     /// </summary>
     public sealed record Quiet : WatchStep;
 
     /// <summary>
     /// The counts moved since the last look.
     /// </summary>
-    /// <param name="Pending">Still to be sent.</param>
-    /// <param name="Consumed">Used to make things, either now or earlier.</param>
+    /// <param name="Pending">Still in the game's queue.</param>
+    /// <param name="Consumed">Units opened so far.</param>
     public sealed record Changed(int Pending, int Consumed) : WatchStep;
 
     /// <summary>
-    /// The order is used up, whether every package was sent or the game ran out of packages first.
+    /// The queue has stayed empty long enough, whether every started unpack opened or some did not.
     /// </summary>
-    /// <param name="Started">What the order talked about when it began.</param>
-    /// <param name="Consumed">How much was actually sent, which may be less.</param>
+    /// <param name="Started">Units started.</param>
+    /// <param name="Consumed">Units opened, which may be fewer.</param>
     public sealed record Finished(int Started, int Consumed) : WatchStep;
 }

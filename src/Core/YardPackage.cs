@@ -4,10 +4,10 @@
  */
 namespace UnpackAll.Core
 {
-    /// <summary>An editable package.</summary>
+    /// <summary>A package standing on a home yard spot.</summary>
     /// <param name="Id">The package's id.</param>
-    /// <param name="FurnitureId">The item set this package contains.</param>
-    /// <param name="ItemConfigId">The package's cost tag.</param>
+    /// <param name="FurnitureId">The package furniture's config id.</param>
+    /// <param name="ItemConfigId">The item it goes into a bag as.</param>
     /// <param name="IsBought">True for a package the player paid for, false for one they crafted.</param>
     public sealed record YardPackage(long Id, int FurnitureId, int ItemConfigId, bool IsBought);
 
