@@ -1,5 +1,5 @@
 /*
- * The second part of GamePackages: how the character's queue stands before a start.
+ * GamePackages: how the character's queue stands before a start.
  */
 using GameCore.HotUpdate.Battle.Logic;
 using UnpackAll.Core;
