@@ -1,7 +1,7 @@
 /*
  * Runs after the game collects the new item ids from a crafted use and sends the furniture
- * packages that no open order needs to the entryway. Apply installs AfterCollect as a Harmony postfix.
- * AfterCollect checks its inputs and catches errors. Deliver filters the result into Crafted, lets
+ * packages that no open order needs to the entryway. Apply installs AfterCollect as a Harmony
+ * postfix. AfterCollect checks its inputs and catches errors. Deliver filters the result into Crafted, lets
  * CraftedToDoor.Pick fill Send using IsWantedByCommission, calls the game's entrance unpack, and
  * removes from the result the ids that left the bag. Crafted and Send are static and cleared at
  * the start of each Deliver, so their contents are only meaningful within one call.
